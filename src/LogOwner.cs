@@ -250,31 +250,37 @@ namespace Logging
         public ILogger CreateLog(string logId)
         {
             _sync.WaitOne();
-
-            var _fileInfo = new FileInfo(_fullLogPath);
+            // The mutex is released however the body ends, so a rejected logId or a failed link
+            // check does not keep rotation out for good.
             try
             {
-                // The current path is checked again, since the file may have been replaced by a
-                // link after the owner was built.
-                if (_pathHelper.IsSymbolicLink(_fileInfo))
+                var _fileInfo = new FileInfo(_fullLogPath);
+                try
                 {
-                    _fileInfo.Delete();
+                    // The current path is checked again, since the file may have been replaced by a
+                    // link after the owner was built.
+                    if (_pathHelper.IsSymbolicLink(_fileInfo))
+                    {
+                        _fileInfo.Delete();
+                    }
                 }
+                catch(Exception e)
+                {
+                    Console.WriteLine("SymbolicLink exception encountered: " + e.Message);
+                    throw;
+                }
+                // Each logger opens its own append stream on the shared file; ReadWrite sharing lets
+                // these handles coexist.
+                var logger = new Logger(logId, _fullLogPath);
+                logger.LogTooBig += OnLogTooBig;
+                _loggers.Add(logger);
+
+                return logger;
             }
-            catch(Exception e)
+            finally
             {
-                Console.WriteLine("SymbolicLink exception encountered: " + e.Message);
-                throw;
+                _sync.ReleaseMutex();
             }
-            // Each logger opens its own append stream on the shared file; ReadWrite sharing lets
-            // these handles coexist.
-            var logger = new Logger(logId, _fullLogPath);
-            logger.LogTooBig += OnLogTooBig;
-            _loggers.Add(logger);
-
-            _sync.ReleaseMutex();
-
-            return logger;
         }
 
         private void OnLogTooBig(object sender, EventArgs e)
@@ -380,6 +386,13 @@ namespace Logging
                     throw new InvalidOperationException("Cannot set a new listener without first locking the log");
                 }
 
+                // A disposed logger stays in the owner's list but has no TraceSource left, so it
+                // gets no new stream and the loggers after it still move to the new file.
+                if (disposedValue)
+                {
+                    return;
+                }
+
                 // The null check is needed because CloseStream nulls the stream during rotation
                 // before this is called.
                 _logFileStream?.Close();
@@ -462,9 +475,10 @@ namespace Logging
             public IDisposable TraceEntryAndExit([CallerMemberName] string method = null)
             {
                 // These entries skip _logSync, the explicit flushes and the size check that Write
-                // performs.
+                // performs, but like Write they go at the file's current end.
+                _logFileStream.Seek(0, SeekOrigin.End);
                 _traceSource.TraceEvent(TraceEventType.Information, 0, FormatMessage("Entering " + method));
-                return new Disposable(() => { _traceSource.TraceEvent(TraceEventType.Information, 0, FormatMessage("Exiting " + method)); });
+                return new Disposable(() => { _logFileStream.Seek(0, SeekOrigin.End); _traceSource.TraceEvent(TraceEventType.Information, 0, FormatMessage("Exiting " + method)); });
             }
 
             /// <summary>
@@ -484,6 +498,9 @@ namespace Logging
                 
                 try
                 {
+                    // Every logger of the owner has its own stream on the file, so each entry is
+                    // moved to the file's current end rather than this stream's last position.
+                    _logFileStream.Seek(0, SeekOrigin.End);
                     string logMessage = FormatMessage(msg);
                     _traceSource.TraceEvent(traceEventType, 0, logMessage);
                     // All three layers are flushed so the Length read below counts this entry's
