@@ -294,6 +294,15 @@ namespace Logging
                 return;
             }
 
+            // A LogTooBig queued before an earlier rotation moved the loggers finds the current
+            // file under the limit and stops here, so no file is skipped.
+            var currentLogInfo = new FileInfo(_fullLogPath);
+            if (currentLogInfo.Exists && currentLogInfo.Length <= MaxLogSize)
+            {
+                _sync.ReleaseMutex();
+                return;
+            }
+
             try
             {
                 foreach (Logger logger in _loggers)
@@ -434,9 +443,10 @@ namespace Logging
                 }
                 catch (Exception e)
                 {
-                    // A failure here is only reported, leaving the logger without a stream or
-                    // source; Write's catch blocks then absorb the resulting errors.
+                    // A failure is reported and passed on, so CreateLog hands out no logger that
+                    // drops every entry.
                     Console.WriteLine("File open exception encountered: " + e.Message);
+                    throw;
                 }
             }
 
@@ -474,11 +484,9 @@ namespace Logging
             /// <inheritdoc/>
             public IDisposable TraceEntryAndExit([CallerMemberName] string method = null)
             {
-                // These entries skip _logSync, the explicit flushes and the size check that Write
-                // performs, but like Write they go at the file's current end.
-                _logFileStream.Seek(0, SeekOrigin.End);
-                _traceSource.TraceEvent(TraceEventType.Information, 0, FormatMessage("Entering " + method));
-                return new Disposable(() => { _logFileStream.Seek(0, SeekOrigin.End); _traceSource.TraceEvent(TraceEventType.Information, 0, FormatMessage("Exiting " + method)); });
+                // These entries go through Write, so they wait out a rotation under _logSync.
+                Write("Entering " + method, TraceEventType.Information);
+                return new Disposable(() => Write("Exiting " + method, TraceEventType.Information));
             }
 
             /// <summary>

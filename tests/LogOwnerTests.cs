@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Logging.Tests
@@ -73,6 +74,50 @@ namespace Logging.Tests
             {
                 Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "timed out waiting for the rotation");
                 Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>
+        /// Holds every pool thread while queue runs, then frees one, so the rotations that queue's
+        /// writes raised run in turn, and returns once they are done.
+        /// </summary>
+        private static void RunQueuedInTurn(Action queue)
+        {
+            ThreadPool.GetMinThreads(out int least, out _);
+            ThreadPool.GetMaxThreads(out int workers, out int ports);
+            Assert.True(ThreadPool.SetMaxThreads(least, ports));
+            var free = new SemaphoreSlim(0);
+            var done = new ManualResetEventSlim();
+            int blockers = 0;
+            bool held = false;
+            try
+            {
+                // Blockers are queued until one no longer starts: then every thread is held, and
+                // that one returns when its turn comes.
+                while (!held)
+                {
+                    var started = new ManualResetEventSlim();
+                    ThreadPool.QueueUserWorkItem(_ =>
+                    {
+                        started.Set();
+                        if (!held)
+                        {
+                            free.Wait();
+                        }
+                    });
+                    blockers++;
+                    held = !started.Wait(TimeSpan.FromMilliseconds(300));
+                }
+                queue();
+                // Queued as Write queues a rotation, so it runs after them.
+                Task.Run(() => done.Set());
+                free.Release();
+                Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                free.Release(blockers);
+                ThreadPool.SetMaxThreads(workers, ports);
             }
         }
 
@@ -210,12 +255,18 @@ namespace Logging.Tests
             var a = owner.CreateLog("A");
             var b = owner.CreateLog("B");
 
-            a.Warning(new string('x', MaxLogSize));
-            WaitFor(() => new FileInfo(LogFile(0)).Length == 0);
+            // Both writes pass the limit and raise a rotation; the second runs after the first
+            // has finished and finds the new file under the limit.
+            RunQueuedInTurn(() =>
+            {
+                a.Warning(new string('x', MaxLogSize));
+                b.Warning("b-over");
+            });
             a.Warning("a-after");
             b.Warning("b-after");
 
             Assert.Equal(new[] { "A Warning: 0 : a-after", "B Warning: 0 : b-after" }, Lines(LogFile(0)));
+            Assert.False(File.Exists(LogFile(1)));
             Assert.Equal("current", Lines(LogFile(3))[0]);
         }
 
