@@ -41,14 +41,14 @@ namespace Logging
             // Appending a separator and then taking the directory name yields dirPath with no
             // trailing separator. For example, "...\Sub\" becomes "...\Sub", so the info object
             // names the folder itself.
-            var _dirInfo = new DirectoryInfo(Path.GetDirectoryName(dirPath + '\\'));
+            var dirInfo = new DirectoryInfo(Path.GetDirectoryName(dirPath + '\\'));
             try
             {
                 // A link at the folder path is deleted before the folder is checked or created, so
                 // the logs cannot be redirected elsewhere.
-                if (_pathHelper.IsSymbolicLink(_dirInfo))
+                if (_pathHelper.IsSymbolicLink(dirInfo))
                 {
-                    _dirInfo.Delete();
+                    dirInfo.Delete();
                 }
             } catch (Exception e)
             {   
@@ -57,10 +57,10 @@ namespace Logging
             }
             // A plain file sitting at the folder path is removed so the directory can be created
             // there.
-            var _filePathInfo = new FileInfo(Path.GetDirectoryName(dirPath + '\\'));
-            if (_filePathInfo.Exists)
+            var filePathInfo = new FileInfo(Path.GetDirectoryName(dirPath + '\\'));
+            if (filePathInfo.Exists)
             {
-                _filePathInfo.Delete();
+                filePathInfo.Delete();
             }
             if (!Directory.Exists(dirPath))
             {
@@ -96,14 +96,14 @@ namespace Logging
             _logDir = dirPath;
             _logName = logName;
             var newFilePath = GetLogFileName();
-            var _fileInfo = new FileInfo(newFilePath);
+            var fileInfo = new FileInfo(newFilePath);
             try
             {
                 // The chosen log file gets the same link check as the folder before anything is
                 // written to it.
-                if (_pathHelper.IsSymbolicLink(_fileInfo))
+                if (_pathHelper.IsSymbolicLink(fileInfo))
                 {
-                    _fileInfo.Delete();
+                    fileInfo.Delete();
                 }
             }
             catch (Exception e)
@@ -254,14 +254,14 @@ namespace Logging
             // check does not keep rotation out for good.
             try
             {
-                var _fileInfo = new FileInfo(_fullLogPath);
+                var fileInfo = new FileInfo(_fullLogPath);
                 try
                 {
                     // The current path is checked again, since the file may have been replaced by a
                     // link after the owner was built.
-                    if (_pathHelper.IsSymbolicLink(_fileInfo))
+                    if (_pathHelper.IsSymbolicLink(fileInfo))
                     {
-                        _fileInfo.Delete();
+                        fileInfo.Delete();
                     }
                 }
                 catch(Exception e)
