@@ -37,7 +37,7 @@ namespace Logging
         private void ConstructorHelper(string subDirName, string logName)
         {
             _pathHelper = new PathHelper();
-            string dirPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", subDirName);
+            string dirPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", subDirName);
             // Appending a separator and then taking the directory name yields dirPath with no
             // trailing separator. For example, "...\Sub\" becomes "...\Sub", so the info object
             // names the folder itself.
@@ -117,8 +117,7 @@ namespace Logging
             {
                 try
                 {
-                    FileStream fstream = CreateLogFile(newFilePath);
-                    fstream.Close();
+                    CreateLogFile(newFilePath).Close();
                 }
                 catch (Exception e)
                 {
@@ -322,8 +321,7 @@ namespace Logging
                 {
                     newLogInfo.Delete();
                 }
-                FileStream fs = CreateLogFile(_fullLogPath);
-                fs.Close();
+                CreateLogFile(_fullLogPath).Close();
 
                 foreach (Logger logger in _loggers)
                 {
