@@ -25,7 +25,7 @@ namespace Logging
         private const int MaxNumberOfLogs = 4;
         private const string HeaderSep = "------------";
         /// <summary>
-        /// 4,000,000 bytes, not 4 MiB (4,194,304). It must match Logger.MaxLogSize.
+        /// 4,000,000 bytes, not 4 MiB (4,194,304). Logger's size check uses it too.
         /// </summary>
         private const int MaxLogSize = 1000 * 1000 * 4;
         private string _logDir;
@@ -352,8 +352,6 @@ namespace Logging
 
             public SemaphoreSlim _logSync = new SemaphoreSlim(1, 1);
             public event EventHandler LogTooBig;
-
-            private const int MaxLogSize = 1000 * 1000 * 4;
 
             public void Wait()
             {
