@@ -11,7 +11,7 @@ using Xunit;
 namespace Logging.Tests
 {
     /// <summary>
-    /// The library's jobs through its public surface. Each test owns its own log name and deletes
+    /// The library, tried through its public surface. Each test owns its own log name and deletes
     /// the folder it made.
     /// </summary>
     public class LogOwnerTests : IDisposable
